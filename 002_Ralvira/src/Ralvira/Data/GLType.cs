@@ -11,6 +11,9 @@ namespace Ralvira.Data
         Tax = 4,
         TradeDiscount = 5,
         Misc = 6,
-        Unit = 7
+        Unit = 7,
+        Expense = 8,
+        Discount = 9,
+        BalanceSheet = 10
     }
 }

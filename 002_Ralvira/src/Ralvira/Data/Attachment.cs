@@ -1,0 +1,9 @@
+using System;
+
+namespace Ralvira.Data
+{
+    [Serializable]
+    public class Attachment : DataObject
+    {
+    }
+}

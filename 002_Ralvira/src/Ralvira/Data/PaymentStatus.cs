@@ -1,0 +1,6 @@
+namespace Ralvira.Data
+{
+    public enum PaymentStatus
+    {
+    }
+}
