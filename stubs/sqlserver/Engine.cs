@@ -311,7 +311,7 @@ public class Engine : IDisposable
             }
             else if (Is(t, i, "OBJECT_ID") && Next(t, i) == "(")
             {
-                var name = Regex.Replace(t[i + 2].Text.TrimStart('N', 'n').Trim('\''), @"\[|\]|^(\w+\.)?(dbo)?\.", "", RegexOptions.IgnoreCase);
+                var name = Regex.Replace(t[i + 2].Text.TrimStart('N', 'n').Trim('\'').Replace("[", "").Replace("]", ""), @"^(\w+\.)?(dbo)?\.", "", RegexOptions.IgnoreCase);
                 var cmd = Command("SELECT rowid FROM (SELECT rowid, name, type FROM sqlite_master UNION ALL SELECT -rowid, name, type FROM sqlite_temp_master) WHERE type IN ('table', 'view') AND name = $n COLLATE NOCASE", new() { ["$n"] = name });
                 text = Convert.ToString(cmd.ExecuteScalar()) is { Length: > 0 } id ? id : "NULL";
                 i = Match(t, i + 1);
