@@ -17,12 +17,11 @@ namespace DataIntegrator.Tests
     [Collection("stand-ins")]
     public class ApiTests
     {
-        private readonly StandIns _standIns;
         private readonly RalviraServiceController _api = new RalviraServiceController(StandIns.Company());
 
-        public ApiTests(StandIns standIns) => _standIns = standIns;
+        public ApiTests(StandIns standIns) { }
 
-        private JToken State(string kind) => JObject.Parse(File.ReadAllText(_standIns.ApiState))[StandIns.ApiKey][kind];
+        public static JToken State(string kind) => JObject.Parse(File.ReadAllText(StandIns.ApiState))[StandIns.ApiKey][kind];
 
         private static RalviraServiceController WithWrongKeys()
         {

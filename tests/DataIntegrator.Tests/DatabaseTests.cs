@@ -22,7 +22,7 @@ namespace DataIntegrator.Tests
 
         public DatabaseTests(StandIns standIns)
         {
-            standIns.ResetSql();
+            standIns.Reset();
             _db = new DatabaseController("sa", StandIns.SqlPassword, _company.DB.Source, "TWO", _company);
         }
 

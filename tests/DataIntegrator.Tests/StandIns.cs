@@ -18,24 +18,23 @@ namespace DataIntegrator.Tests
         public const string SqlPassword = "StandIn#1", ApiKey = "demo-key", ApiPassword = "demo-secret";
         public static readonly string Root = FindRoot();
         private Process _sql, _api;
-        public string ApiState { get; } = Path.Combine(Path.GetTempPath(), "ralvira-api-tests.json");
+        public static readonly string ApiState = Path.Combine(Path.GetTempPath(), "ralvira-api-tests.json");
 
-        public StandIns()
-        {
-            ResetSql();
-            File.Delete(ApiState);
-            _api = Start("ralvira-api", $"--urls http://127.0.0.1:{ApiPort} --state {ApiState}", ApiPort);
-        }
+        public StandIns() => Reset();
 
         /// <summary>
-        /// Restarts the SQL Server stand-in on a freshly seeded catalog.
+        /// Restarts both stand-ins: the SQL Server one on a freshly seeded catalog, the API one on
+        /// an empty state.
         /// </summary>
-        public void ResetSql()
+        public void Reset()
         {
             Stop(_sql);
+            Stop(_api);
             SqlConnection.ClearAllPools();
+            File.Delete(ApiState);
             var data = Path.Combine(Path.GetTempPath(), "sqlserver-standin-" + Guid.NewGuid().ToString("N"));
             _sql = Start("sqlserver", $"--seed --data {data} --port {SqlPort} --password {SqlPassword}", SqlPort);
+            _api = Start("ralvira-api", $"--urls http://127.0.0.1:{ApiPort} --state {ApiState}", ApiPort);
         }
 
         public static CompanyMeta Company() => new CompanyMeta
