@@ -18,7 +18,7 @@ namespace SyncMonitor
         {
             RalviraApiSettings settings = new()
             {
-                Environment = Ralvira.RalviraEnvironment.Staging,
+                Environment = Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["RalviraEnvironment"], out Ralvira.RalviraEnvironment env) ? env : Ralvira.RalviraEnvironment.Staging,
             };
             return settings;
         }
