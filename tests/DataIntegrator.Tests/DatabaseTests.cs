@@ -28,10 +28,16 @@ namespace DataIntegrator.Tests
 
         private string[] VendorNumbers(int lastDexRow = 0) => _db.Get_VendorsList(_company, lastDexRow).Select(v => v.VendorNumber).ToArray();
 
+        /// <summary>
+        /// A first run that tracks everything it finds, after which runs are incremental.
+        /// </summary>
         private void TrackAll()
         {
+            _db.EnsureFidesyncTableExists(true);
+            _company.SyncAllFirstRun = true;
             foreach (var v in _db.Get_VendorsList(_company)) _db.UpdateSyncTime("Vendor", v.VendorNumber);
             foreach (var gl in _db.Get_GLs(true)) _db.UpdateSyncTime("GL", gl.ExternalID);
+            _company.SyncAllFirstRun = false;
         }
 
         [Fact]
@@ -101,10 +107,7 @@ namespace DataIntegrator.Tests
         [Fact]
         public void IncrementalRunsPickNewChangedAndDeactivatedRecordsOnly()
         {
-            _db.EnsureFidesyncTableExists(true);
-            _company.SyncAllFirstRun = true;
             TrackAll();
-            _company.SyncAllFirstRun = false;
             Assert.Empty(VendorNumbers());
             Assert.Empty(_db.Get_GLs(false));
 
@@ -169,10 +172,7 @@ namespace DataIntegrator.Tests
         [Fact]
         public void FailedRowsWaitForTheirDelayAndTheCountStopsAtEight()
         {
-            _db.EnsureFidesyncTableExists(true);
-            _company.SyncAllFirstRun = true;
             TrackAll();
-            _company.SyncAllFirstRun = false;
             Assert.True(_db.UpdateSyncTime("Vendor", "ADVANCED0001", false));
             Assert.Empty(VendorNumbers());
             StandIns.Exec("UPDATE FIDESYNC SET FAILED_ATTEMPT = GETUTCDATE() - 0.03 WHERE TableKey = 'ADVANCED0001'");
