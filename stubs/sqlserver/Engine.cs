@@ -111,13 +111,10 @@ public class Engine : IDisposable
 
     public void Execute(string sql, Dictionary<string, object> parameters, List<Result> results)
     {
-        var tokens = TokenPattern.Matches(sql).Aggregate(new List<Tok>(), (list, m) =>
-        {
-            var kind = "sink".FirstOrDefault(k => m.Groups[k.ToString()].Success, 'o');
-            if (m.Groups["w"].Success) return list;
-            list.Add(new Tok(m.Value, kind, m.Index > 0 && char.IsWhiteSpace(sql[m.Index - 1]) || m.Index > 0 && sql[m.Index - 1] == '/'));
-            return list;
-        });
+        // Kinds: s string, i quoted name, n number, k word, o operator; w (space, comments) is dropped.
+        var tokens = TokenPattern.Matches(sql).Where(m => !m.Groups["w"].Success).Select(m => new Tok(m.Value,
+            "sink".FirstOrDefault(k => m.Groups[k.ToString()].Success, 'o'),
+            m.Index > 0 && (char.IsWhiteSpace(sql[m.Index - 1]) || sql[m.Index - 1] == '/'))).ToList();
         int p = 0;
         foreach (var stmt in ParseList(tokens, ref p, false)) Run(stmt, parameters, results);
     }

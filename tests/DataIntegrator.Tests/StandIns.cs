@@ -57,15 +57,21 @@ namespace DataIntegrator.Tests
         {
             var dll = Directory.GetFiles(Path.Combine(Root, "stubs", stub, "bin"), "*StandIn.dll", SearchOption.AllDirectories)
                 .OrderByDescending(File.GetLastWriteTimeUtc).First();
+            if (Listening(port)) throw new InvalidOperationException($"Port {port} is taken: stop what listens there.");
             var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {args}") { UseShellExecute = false, RedirectStandardOutput = true });
             process.OutputDataReceived += (s, e) => { };
             process.BeginOutputReadLine();
             for (int i = 0; i < 100; i++, Thread.Sleep(100))
             {
-                try { using (new TcpClient("127.0.0.1", port)) return process; }
-                catch (SocketException) { }
+                if (Listening(port)) return process;
             }
             throw new TimeoutException($"The {stub} stand-in did not start.");
+        }
+
+        private static bool Listening(int port)
+        {
+            try { using (new TcpClient("127.0.0.1", port)) return true; }
+            catch (SocketException) { return false; }
         }
 
         private static void Stop(Process process)
