@@ -66,8 +66,8 @@ namespace DrameZa
             var settings = await api.GetSyncSettings() ?? new List<Property>();
             var syncGLs = settings.FirstOrDefault(p => p.Type == PropertyType.SyncAccountingGLs);
             if (syncGLs != null) company.SyncGLs = syncGLs.Value.MakeBool(company.SyncGLs);
-            var resetSync = settings.FirstOrDefault(p => p.Type == PropertyType.ResetSync);
-            if (resetSync?.Value.MakeBool() == true) company.SyncAllFirstRun = true;
+            bool resetSync = settings.FirstOrDefault(p => p.Type == PropertyType.ResetSync)?.Value.MakeBool() == true;
+            if (resetSync) company.SyncAllFirstRun = true;
             bool firstRun = company.SyncAllFirstRun;
 
             db.EnsureFidesyncTableExists(firstRun);
@@ -94,44 +94,41 @@ namespace DrameZa
             }
 
             UtilityManager.WriteToFile("Syncing vendors.", company);
-            List<VendorSync> vendors;
-            int lastDexRow = 0;
-            do
-            {
-                vendors = db.Get_VendorsList(company, lastDexRow);
-                foreach (var vendor in vendors)
-                {
-                    await SyncRecord(db, company, "Vendor", vendor.VendorNumber, async () => await api.AddVendor(vendor));
-                }
-                lastDexRow = vendors.Select(v => v.Dex_Row_ID).DefaultIfEmpty(lastDexRow).Max();
-            } while (vendors.Count >= 100);
+            await SyncInBatches(lastDexRow => db.Get_VendorsList(company, lastDexRow), v => v.Dex_Row_ID,
+                vendor => SyncRecord(db, company, "Vendor", vendor.VendorNumber, async () => await api.AddVendor(vendor)));
 
             if (company.SyncGLs)
             {
                 UtilityManager.WriteToFile("Syncing GL accounts.", company);
-                List<GLSync> gls;
-                lastDexRow = 0;
-                do
-                {
-                    gls = db.Get_GLs(firstRun, lastDexRow, company.GLSegmentExclusionList);
-                    foreach (var gl in gls)
+                await SyncInBatches(lastDexRow => db.Get_GLs(firstRun, lastDexRow, company.GLSegmentExclusionList), g => g.Dex_Row_ID,
+                    gl => SyncRecord(db, company, "GL", gl.ExternalID, async () =>
                     {
-                        await SyncRecord(db, company, "GL", gl.ExternalID, async () =>
-                        {
-                            if (gl.Active) await api.AddGLCode(gl);
-                            else await api.DeleteGLCode(gl);
-                        });
-                    }
-                    lastDexRow = gls.Select(g => g.Dex_Row_ID).DefaultIfEmpty(lastDexRow).Max();
-                } while (gls.Count >= 100);
+                        if (gl.Active) await api.AddGLCode(gl);
+                        else await api.DeleteGLCode(gl);
+                    }));
             }
 
-            if (resetSync?.Value.MakeBool() == true)
+            if (resetSync)
             {
                 await api.UpdateSyncSetting(new Property { Type = PropertyType.ResetSync, Value = "false" });
             }
             if (firstRun) company.SyncAllFirstRun = false;
             UtilityManager.WriteToFile("Sync pass done.", company);
+        }
+
+        /// <summary>
+        /// Fetches batches of 100 above the highest DEX_ROW_ID seen so far, until one holds fewer.
+        /// </summary>
+        private static async Task SyncInBatches<T>(Func<int, List<T>> fetch, Func<T, int> dexRowId, Func<T, Task> sync)
+        {
+            List<T> batch;
+            int lastDexRow = 0;
+            do
+            {
+                batch = fetch(lastDexRow);
+                foreach (var record in batch) await sync(record);
+                lastDexRow = batch.Select(dexRowId).DefaultIfEmpty(lastDexRow).Max();
+            } while (batch.Count >= 100);
         }
 
         /// <summary>

@@ -98,6 +98,8 @@ namespace SyncMonitor
             panelCompanies.Controls.SetChildIndex(button, 1);
         }
 
+        private NoFocusCueButton ButtonOf(CompanyMeta company) => panelCompanies.Controls.OfType<NoFocusCueButton>().First(b => b.Tag == company);
+
         private static string CompanyTitle(CompanyMeta company) => company.ApiCreds.Company ?? company.DB.Catalog ?? "New company";
 
         private void AddCompany()
@@ -115,7 +117,7 @@ namespace SyncMonitor
         {
             if (_current != null) ReadFields(_current);
             _current = company;
-            _buttonSelector.SelectButton(panelCompanies.Controls, panelCompanies.Controls.OfType<NoFocusCueButton>().First(b => b.Tag == company));
+            _buttonSelector.SelectButton(panelCompanies.Controls, ButtonOf(company));
             txtServer.Text = company.DB.Source;
             txtUser.Text = company.DB.UnPw.Username;
             txtPassword.Text = company.DB.UnPw.Password;
@@ -172,7 +174,7 @@ namespace SyncMonitor
                 controller.ApiSettings.ApiKey = txtApiKey.Text;
                 controller.ApiSettings.SecretKey = txtApiPassword.Text;
                 lblAccount.Text = _current.ApiCreds.Company = await controller.GetAccount();
-                panelCompanies.Controls.OfType<NoFocusCueButton>().First(b => b.Tag == _current).Text = CompanyTitle(_current);
+                ButtonOf(_current).Text = CompanyTitle(_current);
             }
             catch (Exception ex)
             {
