@@ -89,5 +89,48 @@ namespace DataIntegrator.Tests
             Assert.Equal("Fabrikam, Inc.", _form.lblAccount.Text);
             Assert.Equal("Fabrikam, Inc.", _form.panelCompanies.Controls.Cast<Control>().Last().Text);
         }
+
+        [Fact]
+        public void ASecondStartsMessageBringsTheWindowBack()
+        {
+            // Hidden: Xvfb has no window manager, so Mono can't minimize a window there.
+            _form.Hide();
+            var showMe = Message.Create(_form.Handle, NativeMethods.WM_SHOWME, IntPtr.Zero, IntPtr.Zero);
+            _form.WindowTarget.OnMessage(ref showMe);
+            Assert.True(_form.Visible);
+            Assert.Equal(FormWindowState.Normal, _form.WindowState);
+        }
+
+        [Fact]
+        public void AFailureIsShownAndLoggedAndTheWindowStaysUsable()
+        {
+            _form.txtServer.Text = "127.0.0.1," + StandIns.SqlPort;
+            _form.txtUser.Text = "sa";
+            _form.txtPassword.Text = "wrong";
+            // Mono keeps the event log in files under this folder.
+            var log = Path.Combine(Path.GetTempPath(), "eventlog-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + log);
+            string caption = null;
+            // The dialog is modal: a timer of the window's own thread closes it.
+            using (var timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != _form);
+                    if (dialog == null) return;
+                    caption = dialog.Text;
+                    dialog.Close();
+                };
+                timer.Start();
+                _form.ListCatalogs();
+            }
+            Assert.StartsWith("Error with", caption);
+            Assert.Empty(_form.cboCatalog.Items);
+            Assert.Contains("Login failed", File.ReadAllText(Directory.GetFiles(log, "*.log", SearchOption.AllDirectories).Single()));
+
+            _form.txtPassword.Text = StandIns.SqlPassword;
+            _form.ListCatalogs();
+            Assert.Contains("TWO", _form.cboCatalog.Items.Cast<object>());
+        }
     }
 }
