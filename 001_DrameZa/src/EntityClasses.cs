@@ -308,7 +308,7 @@ namespace DrameZa
         {
             list_segExcl = list_segExcl ?? new List<String>();
 
-            var custQ = $" v.DEX_ROW_ID, v.ACTINDX, v.ACTDESCR, gl.ACTNUMST, v.ACTIVE, v.ACCTTYPE " +
+            var custQ = $" v.DEX_ROW_ID, v.ACTINDX, v.ACTDESCR, gl.ACTNUMST, v.ACTIVE, v.PSTNGTYP " +
                         $" FROM {GLTableName} AS v " +
                         $" JOIN {GLCodeStringTableName} AS gl ON v.ACTINDX = gl.ACTINDX ";
             // Only accounts with this bit set in DSPLKUPS are synced; first runs also require
@@ -327,7 +327,7 @@ namespace DrameZa
                     FullGLCode = row["ACTNUMST"].ToString().Trim(),
                     ExternalID = row["ACTINDX"].ToString(),
                     Dex_Row_ID = int.Parse(row["DEX_ROW_ID"].ToString().Trim()),
-                    Type = Convert.ToInt32(row["ACCTTYPE"]) == 2 || Convert.ToInt32(row["ACCTTYPE"]) == 4 ? GLType.BalanceSheet : GLType.Expense,
+                    Type = Convert.ToInt32(row["PSTNGTYP"]) == 0 ? GLType.BalanceSheet : GLType.Expense,
                     Active = Convert.ToBoolean(row["ACTIVE"]),
                 });
             }

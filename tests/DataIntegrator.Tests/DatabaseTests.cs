@@ -123,13 +123,14 @@ namespace DataIntegrator.Tests
         }
 
         [Fact]
-        public void GLsNeedTheSyncBitAndAreTypedByAccountType()
+        public void GLsNeedTheSyncBitAndAreTypedByPostingType()
         {
             var gls = _db.Get_GLs(true);
             Assert.Equal(new[] { "1", "2", "5", "6", "7", "8" }, gls.Select(g => g.ExternalID));
             Assert.Equal("Accounts Payable", gls[1].FriendlyName);
             Assert.Equal("000-2100-00", gls[1].FullGLCode);
-            Assert.Equal(new[] { "2", "7" }, gls.Where(g => g.Type == GLType.BalanceSheet).Select(g => g.ExternalID));
+            // The posting type decides, not the account type: cash and payables are balance sheet.
+            Assert.Equal(new[] { "1", "2" }, gls.Where(g => g.Type == GLType.BalanceSheet).Select(g => g.ExternalID));
             Assert.Equal(new[] { "7", "8" }, _db.Get_GLs(true, 6).Select(g => g.ExternalID));
         }
 
