@@ -124,7 +124,7 @@ namespace DrameZa
             // its retry delay has passed. The delay is 0.01 day times 2^FAILED_COUNT; with
             // FAILED_COUNT capped at 8 that runs from about 14 minutes (count 0) up to 2.56 days
             // (count 8). For ledger accounts, untracked rows must be active, while tracked ones
-            // that went inactive are picked so the deactivation is sent.
+            // that went inactive are picked so their deletion is sent.
             String IF_FIDESYNCED_QUERY = !firstRun ? (
                 $" AND ((f.ID IS NULL {(gpTableName == GLTableName ? "AND v.ACTIVE = 1" : "")}) OR " + 
                 $"(f.ID IS NOT NULL AND (f.LAST_SYNC < v.{(hasDexRowTS ? "DEX_ROW_TS" : "MODIFDT")} " + 

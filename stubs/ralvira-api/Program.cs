@@ -58,6 +58,9 @@ IResult Remove(HttpContext context, string kind, string key, bool notFound)
     return Change(context, $"{kind} {key} removed", true);
 }
 
+// A key sent as one path segment: the server decodes all but an escaped slash.
+string Segment(string value) => value.Replace("%2F", "/", StringComparison.OrdinalIgnoreCase);
+
 // Keeps a handler's answer: a lambda of HttpContext alone would be taken as a RequestDelegate.
 Delegate Answer(Func<HttpContext, Task<IResult>> handler) => handler;
 
@@ -100,7 +103,8 @@ api.MapPost("/Terms", Answer(c => Keep(c, "Terms", "Description", null, term => 
 api.MapDelete("/Terms/{**description}", (HttpContext c, string description) => Remove(c, "Terms", description, false));
 api.MapPut("/Vendors/v2", Answer(c => Keep(c, "Vendors", "VendorNumber", "CompanyName", vendor => (int)vendor["Id"])));
 api.MapDelete("/Vendors/Number/{**number}", (HttpContext c, string number) => Remove(c, "Vendors", number, true));
-api.MapPut("/ChartOfAccounts", Answer(c => Keep(c, "ChartOfAccounts", "FullGLCode", null, gl => (bool?)gl["Active"] == true ? (int)gl["Id"] : true)));
+api.MapPut("/ChartOfAccounts", Answer(c => Keep(c, "ChartOfAccounts", "FullGLCode", null, gl => (int)gl["Id"])));
+api.MapDelete("/ChartOfAccounts/{code}", (HttpContext c, string code) => Remove(c, "ChartOfAccounts", Segment(code), false));
 api.MapPost("/Log/{kind:regex(^(Error|Info)$)}", async (HttpContext c, string kind) =>
 {
     var entry = await Body(c);

@@ -87,13 +87,14 @@ namespace DataIntegrator.Tests
         }
 
         [Fact]
-        public async Task GLCodesAreAddedAndDeactivated()
+        public async Task GLCodesAreAddedAndDeleted()
         {
             var gl = new GLCode { FullGLCode = "000-9999-00", FriendlyName = "Test", ExternalID = "99", Active = true };
             Assert.True(await _api.AddGLCode(gl) > 0);
             gl.Active = false;
             Assert.True(await _api.DeleteGLCode(gl));
-            Assert.False((bool)State("ChartOfAccounts")["000-9999-00"]["Active"]);
+            Assert.Null(State("ChartOfAccounts")["000-9999-00"]);
+            Assert.False(await _api.DeleteGLCode(gl));
         }
 
         [Fact]

@@ -80,7 +80,7 @@ namespace DataIntegrator.Tests
             Assert.Equal("Advanced Office Systems Ltd", (string)ApiTests.State("Vendors")["ADVANCED0001"]["CompanyName"]);
             Assert.Null(ApiTests.State("Terms")["EOM"]);
             Assert.DoesNotContain("EOM", Tracked(company, "Terms"));
-            Assert.False((bool)ApiTests.State("ChartOfAccounts")["000-6400-00"]["Active"]);
+            Assert.Null(ApiTests.State("ChartOfAccounts")["000-6400-00"]);
         }
 
         [Fact]

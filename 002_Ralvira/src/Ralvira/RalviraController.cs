@@ -292,8 +292,7 @@ namespace Ralvira
 
         public async Task<bool> DeleteGLCode(GLCode glcode)
         {
-            var postData = glcode.SerializeToJson();
-            postData = await this.PutResource("/ChartOfAccounts?ignoreOverwrite=true", postData, isProtectedResource: true);
+            var postData = await this.DeleteResource($"/ChartOfAccounts/{Uri.EscapeDataString(glcode.FullGLCode)}", isProtectedResource: true);
             bool.TryParse(postData, out bool result);
             return result;
         }
