@@ -100,7 +100,7 @@ api.MapPut("/SyncPreferences/{type}/{value}", (HttpContext c, string type, strin
     return Change(c, $"SyncPreferences {number}={value}", list);
 });
 api.MapPost("/Terms", Answer(c => Keep(c, "Terms", "Description", null, term => (int)term["Id"])));
-api.MapDelete("/Terms/{**description}", (HttpContext c, string description) => Remove(c, "Terms", description, false));
+api.MapDelete("/Terms/{description}", (HttpContext c, string description) => Remove(c, "Terms", Segment(description), false));
 api.MapPut("/Vendors/v2", Answer(c => Keep(c, "Vendors", "VendorNumber", "CompanyName", vendor => (int)vendor["Id"])));
 api.MapDelete("/Vendors/Number/{**number}", (HttpContext c, string number) => Remove(c, "Vendors", number, true));
 api.MapPut("/ChartOfAccounts", Answer(c => Keep(c, "ChartOfAccounts", "FullGLCode", null, gl => (int)gl["Id"])));

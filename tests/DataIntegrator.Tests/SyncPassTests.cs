@@ -74,12 +74,12 @@ namespace DataIntegrator.Tests
             Assert.Equal(state, File.ReadAllText(StandIns.ApiState));
 
             StandIns.Exec("UPDATE PM00200 SET VENDNAME = 'Advanced Office Systems Ltd', DEX_ROW_TS = GETUTCDATE() + 0.001 WHERE VENDORID = 'ADVANCED0001'");
-            StandIns.Exec("DELETE FROM SY03300 WHERE PYMTRMID = 'EOM'");
+            StandIns.Exec("DELETE FROM SY03300 WHERE PYMTRMID = '2% 10/Net 30'");
             StandIns.Exec("UPDATE GL00100 SET ACTIVE = 0 WHERE ACTINDX = 6");
             Program.RunSync(company).Wait();
             Assert.Equal("Advanced Office Systems Ltd", (string)ApiTests.State("Vendors")["ADVANCED0001"]["CompanyName"]);
-            Assert.Null(ApiTests.State("Terms")["EOM"]);
-            Assert.DoesNotContain("EOM", Tracked(company, "Terms"));
+            Assert.Null(ApiTests.State("Terms")["2% 10/Net 30"]);
+            Assert.DoesNotContain("2% 10/Net 30", Tracked(company, "Terms"));
             Assert.Null(ApiTests.State("ChartOfAccounts")["000-6400-00"]);
         }
 

@@ -223,8 +223,8 @@ namespace Ralvira
 
         public async Task<List<Property>?> UpdateSyncSetting(Property property)
         {
-            // Type and Value go into the path as they are, and the request has no body.
-            var ret = await this.PutResource($"/SyncPreferences/{property.Type}/{property.Value}", null, isProtectedResource: true);
+            // Type and the escaped Value go into the path, and the request has no body.
+            var ret = await this.PutResource($"/SyncPreferences/{property.Type}/{Uri.EscapeDataString(property.Value)}", null, isProtectedResource: true);
             return this.DeserializeFromJson<List<Property>>(ret);
         }
 
@@ -248,7 +248,7 @@ namespace Ralvira
 
         public async Task<bool> DeleteTerm(string termDescription)
         {
-            var ret = await this.DeleteResource($"/Terms/{termDescription}", isProtectedResource: true);
+            var ret = await this.DeleteResource($"/Terms/{Uri.EscapeDataString(termDescription)}", isProtectedResource: true);
             // Anything other than "true" or "false" (case-insensitive) counts as false.
             var success = bool.TryParse(ret, out var result);
             return success ? result : false;
