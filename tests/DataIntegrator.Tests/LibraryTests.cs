@@ -88,6 +88,7 @@ namespace DataIntegrator.Tests
             Assert.Equal("Widget", fromXml.Name);
             var fromJson = DataObject.DeserializeFromJson<ItemTemplate>(template.SerializeToJson());
             Assert.Equal(12, fromJson.ItemTemplateID);
+            Assert.Equal("Widget", ((ItemTemplate)template.DeserializeFromJson(template.SerializeToJson())).Name);
 
             var remittance = new Remittance { InvoiceNumber = "INV-1", ReferenceDate = new DateTime(2026, 3, 4) };
             remittance.Normalize();

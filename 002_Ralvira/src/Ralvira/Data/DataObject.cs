@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Text;
 using System.Xml;
@@ -20,6 +21,12 @@ namespace Ralvira.Data
             get;
             set;
         }
+
+        /// <summary>
+        /// One serializer per type: a serializer built from a mapping generates code that is never
+        /// unloaded, so it is made once and reused.
+        /// </summary>
+        private static readonly ConcurrentDictionary<Type, XmlSerializer> XmlSerializers = new ConcurrentDictionary<Type, XmlSerializer>();
 
         protected DataObject() : base()
         {
@@ -53,7 +60,7 @@ namespace Ralvira.Data
             {
                 // The mapping is built from the runtime type, so a derived object such as Customer
                 // serializes with its own properties, not just the base ones.
-                var xmlSerializer = new XmlSerializer(importer.ImportTypeMapping(this.GetType()));
+                var xmlSerializer = XmlSerializers.GetOrAdd(this.GetType(), type => new XmlSerializer(importer.ImportTypeMapping(type)));
                 xmlSerializer.Serialize(writer, this);
             }
 
@@ -63,14 +70,14 @@ namespace Ralvira.Data
         public virtual IDataObject DeserializeFromXml(string rawData)
         {
             XmlReflectionImporter importer = new XmlReflectionImporter();
-            var xmlSerializer = new XmlSerializer(importer.ImportTypeMapping(this.GetType()));
+            var xmlSerializer = XmlSerializers.GetOrAdd(this.GetType(), type => new XmlSerializer(importer.ImportTypeMapping(type)));
             return (IDataObject)xmlSerializer.Deserialize(new StringReader(rawData))!;
         }
 
         public static T DeserializeFromXml<T>(string rawData) where T : DataObject
         {
             XmlReflectionImporter importer = new XmlReflectionImporter();
-            var xmlSerializer = new XmlSerializer(importer.ImportTypeMapping(typeof(T)));
+            var xmlSerializer = XmlSerializers.GetOrAdd(typeof(T), type => new XmlSerializer(importer.ImportTypeMapping(type)));
             return (T)xmlSerializer.Deserialize(new StringReader(rawData))!;
         }
 
@@ -86,7 +93,8 @@ namespace Ralvira.Data
 
         public virtual IDataObject DeserializeFromJson(string rawData)
         {
-            return (IDataObject)JsonConvert.DeserializeObject(rawData)!;
+            // Read as the runtime type, as DeserializeFromXml does.
+            return (IDataObject)JsonConvert.DeserializeObject(rawData, this.GetType())!;
         }
 
         public static T? DeserializeFromJson<T>(string rawData) where T : DataObject
