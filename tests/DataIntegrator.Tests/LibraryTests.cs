@@ -132,7 +132,7 @@ namespace DataIntegrator.Tests
             Assert.Equal("unknown", RalviraController.ExtractMethodNameFromStackTrace(null));
             Assert.Equal("Get_Terms", RalviraController.ExtractMethodNameFromStackTrace(
                 "   at Ns.Db.Parse(String s)" + nl + "   at DrameZa.DatabaseController.Get_Terms(Boolean firstRun)" + nl + "   at DrameZa.Program.RunSync(CompanyMeta c)"));
-            Assert.Equal("NoMethodFound", RalviraController.ExtractMethodNameFromStackTrace("first" + nl + "   at A.RunSync()"));
+            Assert.Equal("NoMethodFound", RalviraController.ExtractMethodNameFromStackTrace("   at A.RunSync()"));
             Assert.Null(RalviraController.ExtractMethodNameFromStackTrace("first" + nl + "no frame here"));
         }
     }

@@ -25,7 +25,7 @@ namespace DataIntegratorShared
             string connectionString = builder.ConnectionString;
             try
             {
-                SqlConnection myconnection = new SqlConnection(connectionString);
+                using SqlConnection myconnection = new SqlConnection(connectionString);
                 myconnection.Open();
                 // Returns one row per database on the server.
                 databaseTable = myconnection.GetSchema("Databases");

@@ -119,7 +119,7 @@ namespace Ralvira
             var lines = stackTrace.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
             // Scans from the bottom frame upward and takes the first line that is not a RunSync
             // frame.
-            for (int i = lines.Length - 1; i > 0; i--)
+            for (int i = lines.Length - 1; i >= 0; i--)
             {
                 var currEntry = lines[i];
                 if (!currEntry.Contains("RunSync"))
@@ -320,13 +320,13 @@ namespace Ralvira
                 // against a base that has no trailing slash.
                 resourceUrl = ((!resourceUrl.StartsWith("/")) ? "/" : "") + resourceUrl;
 
-                var request = new HttpRequestMessage(HttpMethod.Get, this.ApiSettings.BaseApiServiceUrl + resourceUrl);
+                using var request = new HttpRequestMessage(HttpMethod.Get, this.ApiSettings.BaseApiServiceUrl + resourceUrl);
 
                 return await ProcessResponse(request);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw ex;
+                throw;
             }
         }
 
@@ -346,15 +346,15 @@ namespace Ralvira
 
                 resourceUrl = ((!resourceUrl.StartsWith("/")) ? "/" : "") + resourceUrl;
 
-                var request = new HttpRequestMessage(HttpMethod.Post, this.ApiSettings.BaseApiServiceUrl + resourceUrl);
+                using var request = new HttpRequestMessage(HttpMethod.Post, this.ApiSettings.BaseApiServiceUrl + resourceUrl);
 
                 request.Content = new StringContent(postData, Encoding.UTF8, "application/json");
 
                 return await ProcessResponse(request);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw ex;
+                throw;
             }
         }
 
@@ -367,7 +367,7 @@ namespace Ralvira
 
                 resourceUrl = ((!resourceUrl.StartsWith("/")) ? "/" : "") + resourceUrl;
 
-                var request = new HttpRequestMessage(HttpMethod.Put, this.ApiSettings.BaseApiServiceUrl + resourceUrl);
+                using var request = new HttpRequestMessage(HttpMethod.Put, this.ApiSettings.BaseApiServiceUrl + resourceUrl);
 
                 // PUT may be sent with no body, as UpdateSyncSetting does.
                 if (postData != null)
@@ -377,9 +377,9 @@ namespace Ralvira
 
                 return await ProcessResponse(request);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw ex;
+                throw;
             }
         }
 
@@ -392,13 +392,13 @@ namespace Ralvira
 
                 resourceUrl = ((!resourceUrl.StartsWith("/")) ? "/" : "") + resourceUrl;
 
-                var request = new HttpRequestMessage(HttpMethod.Delete, this.ApiSettings.BaseApiServiceUrl + resourceUrl);
+                using var request = new HttpRequestMessage(HttpMethod.Delete, this.ApiSettings.BaseApiServiceUrl + resourceUrl);
 
                 return await ProcessResponse(request);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw ex;
+                throw;
             }
         }
 
@@ -413,7 +413,7 @@ namespace Ralvira
             request.Headers.Add("x-api-password", this.ApiSettings.SecretKey);
 #pragma warning restore CS0618 // Type or member is obsolete
 
-            var response = await _httpClient.SendAsync(request);
+            using var response = await _httpClient.SendAsync(request);
 
             // Throws with the reason phrase and the body text, so callers see the service's own
             // error message.
