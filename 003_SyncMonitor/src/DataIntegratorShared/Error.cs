@@ -15,7 +15,7 @@ namespace DataIntegratorShared
 
         public void LogEvent(string logValue, EventLogEntryType logEntryType)
         {
-            EventLog eventLog = new()
+            using EventLog eventLog = new()
             {
                 Source = "DataIntegrator",
                 Log = "Application"
