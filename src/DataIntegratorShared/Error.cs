@@ -1,4 +1,6 @@
+using System;
 using System.Diagnostics;
+using System.Windows.Forms;
 
 namespace DataIntegratorShared
 {
