@@ -21,7 +21,7 @@ namespace DataIntegratorShared
         {
             // LocalMachine scope lets any account on this machine decrypt the value, but no other
             // machine can.
-            byte[] encryptedBytes = ProtectedData.Protect(Encoding.Unicode.GetBytes(DataIntegratorShared.DataHandling.To_insec_str(inp)), entropy, DataProtectionScope.LocalMachine);
+            byte[] encryptedBytes = ProtectedData.Protect(Encoding.Unicode.GetBytes(To_insec_str(inp)), entropy, DataProtectionScope.LocalMachine);
             return System.Convert.ToBase64String(encryptedBytes);
         }
 
@@ -52,14 +52,14 @@ namespace DataIntegratorShared
 
             // The round trip through a BSTR returns the same text as decrypted_string.
             string finalResult = string.Empty;
-            IntPtr ptr = System.Runtime.InteropServices.Marshal.SecureStringToBSTR(output);
+            IntPtr ptr = Marshal.SecureStringToBSTR(output);
             try
             {
-                finalResult = System.Runtime.InteropServices.Marshal.PtrToStringBSTR(ptr);
+                finalResult = Marshal.PtrToStringBSTR(ptr);
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.ZeroFreeBSTR(ptr);
+                Marshal.ZeroFreeBSTR(ptr);
             }
 
             return finalResult;
@@ -79,14 +79,14 @@ namespace DataIntegratorShared
         public static string To_insec_str(SecureString inp)
         {
             string finalResult = string.Empty;
-            IntPtr ptr = System.Runtime.InteropServices.Marshal.SecureStringToBSTR(inp);
+            IntPtr ptr = Marshal.SecureStringToBSTR(inp);
             try
             {
-                finalResult = System.Runtime.InteropServices.Marshal.PtrToStringBSTR(ptr);
+                finalResult = Marshal.PtrToStringBSTR(ptr);
             }
             finally
             {
-                System.Runtime.InteropServices.Marshal.ZeroFreeBSTR(ptr);
+                Marshal.ZeroFreeBSTR(ptr);
             }
             return finalResult;
         }
@@ -109,7 +109,7 @@ namespace DataIntegratorShared
             }
             catch
             {
-                return System.Convert.ToDecimal(0d);
+                return 0m;
             }
         }
 
@@ -137,7 +137,7 @@ namespace DataIntegratorShared
             }
             catch
             {
-                return System.Convert.ToDecimal(0d);
+                return 0m;
             }
         }
 
@@ -149,7 +149,7 @@ namespace DataIntegratorShared
             }
             catch
             {
-                return System.Convert.ToDouble(0d);
+                return 0d;
             }
         }
 
@@ -230,7 +230,7 @@ namespace DataIntegratorShared
 
             // Goes through MakeDateTime, but a value that is present always converts, so this just
             // drops the time part.
-            return ((object)input).MakeDateTime().Date;
+            return input.MakeDateTime().Date;
         }
 
         public static DateTime MakeDate(this DateTime input)
