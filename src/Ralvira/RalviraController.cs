@@ -93,7 +93,7 @@ namespace Ralvira
                 var postData = this.SerializeToJson(logRequest);
                 // The response body is not used. A non-success status throws and is reported as
                 // false.
-                postData = await this.PostResource("/Log/Error", postData, isProtectedResource: false);
+                await this.PostResource("/Log/Error", postData, isProtectedResource: false);
 
                 return true;
             }
@@ -124,8 +124,7 @@ namespace Ralvira
                 var currEntry = lines[i];
                 if (!currEntry.Contains("RunSync"))
                 {
-                    var methodName = ExtractMethodNameFromLine(currEntry);
-                    return methodName;
+                    return ExtractMethodNameFromLine(currEntry);
                 }
             }
 
@@ -161,9 +160,7 @@ namespace Ralvira
                 return null;
             }
 
-            var method = methodParts.Last();
-
-            return method;
+            return methodParts.Last();
         }
 
 
@@ -185,7 +182,7 @@ namespace Ralvira
                 };
 
                 var postData = this.SerializeToJson(logRequest);
-                postData = await this.PostResource("/Log/Info", postData, isProtectedResource: false);
+                await this.PostResource("/Log/Info", postData, isProtectedResource: false);
 
                 return true;
             }
@@ -242,8 +239,8 @@ namespace Ralvira
             postData = await this.PostResource("/Terms?ignoreOverwrite=true", postData, isProtectedResource: true);
 
             // A response that is not numeric gives 0.
-            int.TryParse(postData, out int adjustmentId);
-            return adjustmentId;
+            int.TryParse(postData, out int termId);
+            return termId;
         }
 
         public async Task<bool> DeleteTerm(string termDescription)
@@ -452,7 +449,7 @@ namespace Ralvira
             return exception;
         }
 
-        private string SerializeToJson(object var)
+        private string SerializeToJson(object value)
         {
             // Dates are written in the form "\/Date(milliseconds since 1970)\/". This matches
             // DataObject.SerializeToJson, so both paths send the same date format.
@@ -460,7 +457,7 @@ namespace Ralvira
             {
                 DateFormatHandling = Newtonsoft.Json.DateFormatHandling.MicrosoftDateFormat
             };
-            return Newtonsoft.Json.JsonConvert.SerializeObject(var, settings);
+            return Newtonsoft.Json.JsonConvert.SerializeObject(value, settings);
         }
         private IDataObject? DeserializeFromJson(string rawData)
         {
