@@ -1,3 +1,4 @@
+using System.Configuration;
 using Ralvira;
 
 namespace SyncMonitor
@@ -18,7 +19,7 @@ namespace SyncMonitor
         {
             RalviraApiSettings settings = new()
             {
-                Environment = Enum.TryParse(System.Configuration.ConfigurationManager.AppSettings["RalviraEnvironment"], out Ralvira.RalviraEnvironment env) ? env : Ralvira.RalviraEnvironment.Staging,
+                Environment = Enum.TryParse(ConfigurationManager.AppSettings["RalviraEnvironment"], out RalviraEnvironment env) ? env : RalviraEnvironment.Staging,
             };
             return settings;
         }
