@@ -199,7 +199,7 @@ namespace DrameZa
             {
                 // Blank class IDs are dropped and quotes doubled before the values are inlined
                 // into NOT IN; if none remain, no class filter is added.
-                var exclList = c.VendorClassExclusionList.Where(e => !string.IsNullOrWhiteSpace(e)).Select(v => v = SafeString(v)).ToList();
+                var exclList = c.VendorClassExclusionList.Where(e => !string.IsNullOrWhiteSpace(e)).Select(v => SafeString(v)).ToList();
                 if (exclList.Count > 0)
                 {
                     GM_VENDOR_STATUS += " AND v.VNDCLSID NOT IN (" + string.Join(",", exclList.Select(e => "'" + e + "'")) + ") ";
@@ -285,7 +285,7 @@ namespace DrameZa
                 var vendor_addresses = DumpTable(BuildQuery(VendorAddressTableName, true, "", "", 0, 0, GM_VENDOR_STATUS, custQ, true, ""));
                 foreach (DataRow row in vendor_addresses.Rows)
                 {
-                    var combo = new Address
+                    var address = new Address
                     {
                         AddressCode = row["ADRSCODE"].ToString().Trim(),
                         Address1 = row["ADDRESS1"].ToString().Trim(),
@@ -297,7 +297,7 @@ namespace DrameZa
                         Country = row["COUNTRY"].ToString().Trim(),
                     };
                     vendor.AdditionalAddresses = vendor.AdditionalAddresses ?? new List<Address>();
-                    vendor.AdditionalAddresses.Add(combo);
+                    vendor.AdditionalAddresses.Add(address);
                 }
             }
 
@@ -374,12 +374,12 @@ namespace DrameZa
         {
             // Writes into c.Info itself when present, so the results stay on the company. Each
             // lookup is independent, and a missing table or empty result leaves that key unset.
-            Dictionary<String, String> Modules = (c.Info) ?? new Dictionary<string, string>();
+            Dictionary<String, String> info = (c.Info) ?? new Dictionary<string, string>();
             // FI52003 - Ralvira Module Version
             try
             {
                 var tD = DumpTable($"SELECT TOP 1 CONCAT(versionMajor, '.', versionMinor, '.', versionBuild) AS Version FROM FI52003 ORDER BY DEX_ROW_ID DESC");
-                Modules["Ralvira Module Version"] = tD.Rows[0]["Version"].ToString().Trim();
+                info["Ralvira Module Version"] = tD.Rows[0]["Version"].ToString().Trim();
             }
             catch { }
 
@@ -387,37 +387,37 @@ namespace DrameZa
             try
             {
                 var tD = DumpTable($"SELECT TOP 1 CONCAT(db_verMajor, '.', db_verMinor, '.', db_verBuild) AS Version FROM DYNAMICS..DB_Upgrade WHERE PRODID = 0");
-                Modules["GP Version"] = tD.Rows[0]["Version"].ToString().Trim();
+                info["GP Version"] = tD.Rows[0]["Version"].ToString().Trim();
             }
             catch { }
             // SY01500 - GP Version, on company record, external database name
             try
             {
                 var tD = DumpTable($"SELECT TOP 1 CMPNYNAM AS CompanyName FROM DYNAMICS.dbo.SY01500 t where t.INTERID = '{SafeString(this.Company.DB.Catalog ?? "")}'");
-                Modules["GP Company Name"] = tD.Rows[0]["CompanyName"].ToString().Trim();
+                info["GP Company Name"] = tD.Rows[0]["CompanyName"].ToString().Trim();
             }
             catch { }
 
-            return Modules;
+            return info;
         }
 
         public Dictionary<String, String> CheckForMissingColumns(CompanyMeta c)
         {
-            Dictionary<String, String> Modules = (c.Info) ?? new Dictionary<string, string>();
+            Dictionary<String, String> info = (c.Info) ?? new Dictionary<string, string>();
             // See if specific columns exist post Ralvira GP Upgrade
             try
             {
                 // Only tests whether the INACTIVE column exists: the query failing means it does
-                // not. Get_Vendors reads this flag to decide on the address filter.
-                var tD = DumpTable($"SELECT TOP 1 INACTIVE FROM {VendorAddressTableName} WHERE INACTIVE = 0");
-                Modules["VendorAddressInactiveColumnExists"] = true.ToString();
+                // not. Get_VendorsList reads this flag to decide on the address filter.
+                DumpTable($"SELECT TOP 1 INACTIVE FROM {VendorAddressTableName} WHERE INACTIVE = 0");
+                info["VendorAddressInactiveColumnExists"] = true.ToString();
             }
             catch
             {
-                Modules["VendorAddressInactiveColumnExists"] = false.ToString();
+                info["VendorAddressInactiveColumnExists"] = false.ToString();
             }
 
-            return Modules;
+            return info;
         }
 
         public List<InvoiceTerm> Get_Deleted_Terms()
