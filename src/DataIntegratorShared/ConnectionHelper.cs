@@ -30,7 +30,7 @@ namespace DataIntegratorShared
             foreach (var company in list)
             {
                 // Builds a new copy so the caller's objects keep their plain values.
-                var encCred = new CompanyMeta
+                var encCompany = new CompanyMeta
                 {
                     DB = new DbMeta
                     {
@@ -58,7 +58,7 @@ namespace DataIntegratorShared
                     VendorClassExclusionList = company.VendorClassExclusionList.Select(x => DataHandling.enc_str(x)).ToList(),
                     Info = company.Info
                 };
-                encList.Add(encCred);
+                encList.Add(encCompany);
             }
             // Written in one call, after every entry has been encrypted.
             File.WriteAllText(filePath, JsonConvert.SerializeObject(encList));
