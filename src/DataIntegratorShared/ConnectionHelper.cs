@@ -11,7 +11,7 @@ namespace DataIntegratorShared
         /// <summary>
         /// Shared machine-wide folder, so every account on the machine reads the same file.
         /// </summary>
-        static string directoryPath = Path.Combine(
+        public static readonly string directoryPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Ralvira\\Services");
 
         static string filePath = Path.Combine(directoryPath,

@@ -10,8 +10,7 @@ namespace DrameZa
         /// <summary>
         /// Beside the saved companies, one file per company catalog.
         /// </summary>
-        public static string LogFilePath(CompanyMeta company) => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Ralvira\\Services", $"Log_{company.DB?.Catalog}.txt");
+        public static string LogFilePath(CompanyMeta company) => Path.Combine(ConnectionHelper.directoryPath, $"Log_{company.DB?.Catalog}.txt");
 
         /// <summary>
         /// Appends a time-stamped line, only when the company logs to a local file.
